@@ -27,6 +27,9 @@ namespace EvleVex
         /// <param name="args">Details about the launch request and process.</param>
         protected override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
         {
+            // Started elevated for a GPU cooling change: make it and exit without a window.
+            if (Environment.GetCommandLineArgs().Contains(SystemActionService.CoolingHelperSwitch))
+                Environment.Exit(SystemActionService.RunCoolingHelper(Environment.GetCommandLineArgs()));
             // Either source turns the switch on. Matching is by exact, case-sensitive whole token,
             // so "--demo=1" does not count. An empty argument string splits to one empty token and
             // never matches.

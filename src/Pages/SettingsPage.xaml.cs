@@ -17,7 +17,7 @@ public  sealed  partial  class  SettingsPage : Page
             _applyingSettings = true;
             try {
                 IdentifiersToggle.IsOn = EvleVex.Services.AppRuntime.Current.IncludeIdentifiersInExports;
-                AutoRefreshToggle.IsOn = false;
+                AutoRefreshToggle.IsOn = EvleVex.Services.AppRuntime.Current.AutoRefreshEnabled;
                 // Any interval not in the list selects index 2, the 10 second item.
                 RefreshBox.SelectedIndex = EvleVex.Services.AppRuntime.Current.RefreshSeconds switch { 2 => 0, 5 => 1, 30 => 3, 60 => 4, _ => 2 };
             } finally { _applyingSettings = false; }
@@ -28,6 +28,12 @@ public  sealed  partial  class  SettingsPage : Page
     private  void  IdentifiersToggle_Toggled(object sender, RoutedEventArgs e)
     {
         if (!_applyingSettings) EvleVex.Services.AppRuntime.Current.IncludeIdentifiersInExports = IdentifiersToggle.IsOn;
+    }
+
+    private  void  AutoRefreshToggle_Toggled(object sender, RoutedEventArgs e)
+    {
+        if (_applyingSettings) return;
+        if (AutoRefreshToggle.IsOn) EvleVex.Services.AppRuntime.Current.StartActiveMonitor(); else EvleVex.Services.AppRuntime.Current.StopActiveMonitor();
     }
 
     private  void  RefreshBox_SelectionChanged(object sender, SelectionChangedEventArgs e)

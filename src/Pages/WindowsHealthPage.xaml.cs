@@ -74,13 +74,19 @@ public sealed partial class WindowsHealthPage : Microsoft.UI.Xaml.Controls.Page
             .ToArray();
         NoDevicesText.Visibility = windows.DeviceIssues.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
-        // The note is only raised to a warning, never set back, so it stays a warning after a
-        // later scan reports no gaps.
+        // The note is raised to a warning while the scan reports gaps, and set back to its
+        // informational state by a later scan that reports none.
         if (windows.Warnings.Count > 0)
         {
             HealthNote.Severity = InfoBarSeverity.Warning;
             HealthNote.Title = "Some Windows health evidence was unavailable";
             HealthNote.Message = string.Join(" ", windows.Warnings);
+        }
+        else
+        {
+            HealthNote.Severity = InfoBarSeverity.Informational;
+            HealthNote.Title = "Windows health";
+            HealthNote.Message = $"Collected {report.CapturedAt:MMM d, h:mm tt}.";
         }
     }
 
