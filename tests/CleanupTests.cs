@@ -3,11 +3,16 @@ using ZENDADOR.PCSteward.Core.Services;
 
 namespace EvleVex.Tests;
 
-public class CleanupTests
+public sealed class CleanupTests : IDisposable
 {
     private readonly ManualClock _clock = new(DateTimeOffset.UtcNow);
     private readonly string _temp = Directory.CreateTempSubdirectory("cleanup-temp-").FullName;
     private readonly string _dumps = Directory.CreateTempSubdirectory("cleanup-dumps-").FullName;
+
+    public void Dispose()
+    {
+        foreach (string folder in new[] { _temp, _dumps }.Where(Directory.Exists)) Directory.Delete(folder, true);
+    }
 
     private string Folder(CleanupCategory category) => category == CleanupCategory.WindowsTemporaryFiles ? _temp : _dumps;
 

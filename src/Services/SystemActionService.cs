@@ -33,7 +33,7 @@ public sealed class SystemActionService(AppRuntime runtime)
         RunAsync("logoff-session", target, new() { ["sessionId"] = sessionId.ToString(), ["user"] = userName }, async () =>
         {
             if (!await RunElevatedAsync("logoff.exe", sessionId.ToString())) return (false, false, "Windows approval was declined; the session was not signed out.");
-            bool gone = !DiagnosticScanner.ReadWindowsSessions().Any(session => session.SessionId == sessionId && session.UserName == userName);
+            bool gone = OperatingSystem.IsWindows() && !DiagnosticScanner.ReadWindowsSessions().Any(session => session.SessionId == sessionId && session.UserName == userName);
             return (gone, true, gone ? $"{userName} was signed out of session {sessionId}." : $"Session {sessionId} of {userName} is still listed by Windows.");
         });
 
