@@ -38,7 +38,7 @@ public sealed class DiagnosticScanner(BrokerProbe broker)
         else
             warnings.AddRange(WindowsSources.Names.Select(name =>
                 $"{name}: not collected; this source is read only on Windows, and this PC runs {RuntimeInformation.OSDescription}."));
-        return report with { CollectionWarnings = warnings, IsPartial = warnings.Count > 0 };
+        return report with { CollectionWarnings = warnings };
     }
 
     /// <summary>The signed-in sessions Windows lists now, without their process figures.</summary>
