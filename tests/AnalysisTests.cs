@@ -65,7 +65,7 @@ public class AnalysisTests
         var low = Healthy with { CollectionWarnings = ["Services: access denied"], System = Healthy.System with { MemoryUsedPercent = 95, Drives = [new("C:\\", "", "NTFS", "Local storage", "", 3, 1, 100, true)] } };
         DiagnosticReport analysed = ReportAnalyzer.Analyze(low);
         Assert.Equal(100 - 30 - 15, analysed.HealthScore);
-        Assert.StartsWith("Act now: critical space on c:", analysed.Headline);
+        Assert.Equal("Act now: critical space on C:\\.", analysed.Headline);
         Assert.True(analysed.IsPartial);
         Assert.Equal(ReportAnalyzer.Analyze(analysed).Findings.Select(finding => finding.Id), analysed.Findings.Select(finding => finding.Id));
     }

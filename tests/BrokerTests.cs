@@ -11,10 +11,8 @@ public class BrokerTests
     public async Task AScanAgainstTheStandInShowsItsLeasesAndFreeMemory()
     {
         string address = $"http://127.0.0.1:{TestSupport.FreePort()}/";
-        using (BrokerStub.Start(address, 8192, [2048, 1024], "Working", "Ready"))
+        using (BrokerStub.Start(address, 8192, [2048, 1024, 1000], "Working", "Ready"))
         {
-            using var http = new HttpClient();
-            (await http.PostAsync(address + "v1/leases?mib=1000", null)).EnsureSuccessStatusCode();
             var runtime = new AppRuntime(new DiagnosticScanner(new BrokerProbe(address)).CaptureAsync);
             await runtime.ScanAsync();
 

@@ -70,8 +70,8 @@ public static class ReportAnalyzer
         DiagnosticFinding? worst = findings.OrderByDescending(finding => finding.Severity).FirstOrDefault();
         string headline = worst?.Severity switch
         {
-            FindingSeverity.Critical => $"Act now: {worst.Title.ToLowerInvariant()}.",
-            FindingSeverity.Warning => $"Needs attention: {worst.Title.ToLowerInvariant()}.",
+            FindingSeverity.Critical => $"Act now: {worst.Title[..1].ToLowerInvariant()}{worst.Title[1..]}.",
+            FindingSeverity.Warning => $"Needs attention: {worst.Title[..1].ToLowerInvariant()}{worst.Title[1..]}.",
             FindingSeverity.Attention => $"Mostly healthy; {findings.Count(finding => finding.Severity == FindingSeverity.Attention)} item(s) worth a look.",
             _ => "No problems found in this sample."
         };

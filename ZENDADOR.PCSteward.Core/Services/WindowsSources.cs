@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
@@ -20,7 +21,7 @@ internal static class WindowsSources
         $ErrorActionPreference = 'Stop'
         function Part($block) { try { @{ ok = & $block } } catch { @{ error = $_.Exception.Message } } }
         function Iso($date) { if ($date) { ([datetime]$date).ToUniversalTime().ToString('o') } }
-        $paths = @(ConvertFrom-Json $env:EVLEVEX_PATHS)
+        $paths = ConvertFrom-Json $env:EVLEVEX_PATHS
         @{
           perf = Part { $os = Get-CimInstance Win32_OperatingSystem; @{ cpu = [double](Get-CimInstance Win32_Processor | Measure-Object LoadPercentage -Average).Average; total = [double]$os.TotalVisibleMemorySize; free = [double]$os.FreePhysicalMemory } }
           signatures = Part { @($paths | ForEach-Object { $s = Get-AuthenticodeSignature -LiteralPath $_; @{ path = $_; status = "$($s.Status)"; signer = "$($s.SignerCertificate.Subject)" } }) }
@@ -50,7 +51,7 @@ internal static class WindowsSources
     [SupportedOSPlatform("windows")]
     public static async Task<DiagnosticReport> AddAsync(DiagnosticReport report, IReadOnlyList<DiagnosticScanner.ProcessSample> samples, List<string> warnings, CancellationToken cancellationToken)
     {
-        Task<GpuSnapshot> gpu = ReadGpuAsync(cancellationToken);
+        Task<(GpuSnapshot Snapshot, bool Failed)> gpu = ReadGpuAsync(cancellationToken);
         if (report.System.Drives.Any(drive => drive.IsReady && drive.DeviceTarget.Length == 0)) warnings.Add("Drive device targets: Windows did not resolve every drive's device.");
         report = report with { Sessions = Part(warnings, "Sessions", () => ReadSessions(samples), []) };
         JsonElement parts = default;
@@ -108,8 +109,9 @@ internal static class WindowsSources
             };
         if (Section("health", "Windows health") is { } health) report = report with { WindowsHealth = ParseHealth(health) };
         if (Section("reliability", "Reliability") is { } reliability) report = report with { Reliability = ParseReliability(Items(reliability), DateTimeOffset.Now) };
-        report = report with { Gpu = await gpu };
-        if (!report.Gpu.Available) warnings.Add($"GPU telemetry: {report.Gpu.Error}");
+        (GpuSnapshot gpuSnapshot, bool gpuFailed) = await gpu;
+        report = report with { Gpu = gpuSnapshot };
+        if (gpuFailed) warnings.Add($"GPU telemetry: {gpuSnapshot.Error}");
         return report;
     }
 
@@ -223,17 +225,22 @@ internal static class WindowsSources
         return QueryDosDeviceW(driveName.TrimEnd('\\'), target, target.Capacity) > 0 ? target.ToString() : string.Empty;
     }
 
-    private static async Task<GpuSnapshot> ReadGpuAsync(CancellationToken cancellationToken)
+    /// <summary>A PC without nvidia-smi, or whose nvidia-smi reports no GPU, has no GPU telemetry to collect; only an installed nvidia-smi that fails leaves a gap.</summary>
+    private static async Task<(GpuSnapshot Snapshot, bool Failed)> ReadGpuAsync(CancellationToken cancellationToken)
     {
         try
         {
             var gpus = await NvidiaSmi.QueryAsync(cancellationToken);
-            if (gpus.Count == 0) return new GpuSnapshot(Error: "nvidia-smi reported no NVIDIA GPU.");
-            return new GpuSnapshot(true, gpus.Average(gpu => gpu.UtilizationPercent ?? 0), gpus.Sum(gpu => gpu.MemoryUsedMiB ?? 0), string.Join(", ", gpus.Select(gpu => gpu.Name)));
+            if (gpus.Count == 0) return (new GpuSnapshot(Error: "nvidia-smi reported no NVIDIA GPU."), false);
+            return (new GpuSnapshot(true, gpus.Average(gpu => gpu.UtilizationPercent ?? 0), gpus.Sum(gpu => gpu.MemoryUsedMiB ?? 0), string.Join(", ", gpus.Select(gpu => gpu.Name))), false);
+        }
+        catch (Win32Exception)
+        {
+            return (new GpuSnapshot(Error: "No NVIDIA GPU telemetry: nvidia-smi is not installed."), false);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            return new GpuSnapshot(Error: $"No compatible GPU telemetry: {exception.Message}");
+            return (new GpuSnapshot(Error: $"No compatible GPU telemetry: {exception.Message}"), true);
         }
     }
 
