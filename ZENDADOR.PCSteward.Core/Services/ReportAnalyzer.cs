@@ -68,10 +68,12 @@ public static class ReportAnalyzer
 
         int score = Math.Max(0, 100 - findings.Sum(finding => finding.Severity switch { FindingSeverity.Critical => 30, FindingSeverity.Warning => 15, FindingSeverity.Attention => 5, _ => 0 }));
         DiagnosticFinding? worst = findings.OrderByDescending(finding => finding.Severity).FirstOrDefault();
+        // Only the first letter is lower-cased, so names such as C:\ keep their case.
+        string worstTitle = worst is null ? string.Empty : $"{worst.Title[..1].ToLowerInvariant()}{worst.Title[1..]}";
         string headline = worst?.Severity switch
         {
-            FindingSeverity.Critical => $"Act now: {worst.Title[..1].ToLowerInvariant()}{worst.Title[1..]}.",
-            FindingSeverity.Warning => $"Needs attention: {worst.Title[..1].ToLowerInvariant()}{worst.Title[1..]}.",
+            FindingSeverity.Critical => $"Act now: {worstTitle}.",
+            FindingSeverity.Warning => $"Needs attention: {worstTitle}.",
             FindingSeverity.Attention => $"Mostly healthy; {findings.Count(finding => finding.Severity == FindingSeverity.Attention)} item(s) worth a look.",
             _ => "No problems found in this sample."
         };
