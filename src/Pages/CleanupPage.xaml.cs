@@ -33,7 +33,7 @@ public sealed partial class CleanupPage:Page {
         // The fixed limits are 500 files and 512 MiB, which is 536,870,912 bytes per run. They
         // must match the figures quoted in the automation dialog. The age comes from the selected
         // item's Tag, for example "14" gives 14 days.
-        var rule=new CleanupRule(categories.ToArray(),int.Parse((string)((ComboBoxItem)AgeBox.SelectedItem).Tag),500,512L*1024*1024);
+        var rule=new CleanupRule(categories.ToArray(),int.Parse((string)((ComboBoxItem)AgeBox.SelectedItem).Tag),CleanupRule.FileLimit,CleanupRule.ByteLimit);
         rule.Validate(); return rule;
     }
 

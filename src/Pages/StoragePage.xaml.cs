@@ -51,7 +51,7 @@ public sealed partial class StoragePage : Page
                 Math.Clamp(100 - item.FreePercent, 0, 100),
                 $"{item.FreeGiB:N1} GiB free of {item.TotalGiB:N1} GiB",
                 item.Kind == "Local storage"
-                    ? item.FreePercent < 5 ? "Critical space" : item.FreePercent < 12 ? "Low space" : "Healthy local space"
+                    ? item.FreePercent < AnalysisThresholds.CriticalFreePercent ? "Critical space" : item.FreePercent < AnalysisThresholds.LowFreePercent ? "Low space" : "Healthy local space"
                     : "Not scored as local storage"))
             .ToArray() ?? [];
         DriveList.ItemsSource = drives;

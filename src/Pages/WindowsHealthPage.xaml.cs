@@ -1,4 +1,5 @@
 using ZENDADOR.PCSteward.Core.Models;
+using ZENDADOR.PCSteward.Core.Services;
 using EvleVex.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -60,8 +61,8 @@ public sealed partial class WindowsHealthPage : Microsoft.UI.Xaml.Controls.Page
 
         // Code 22 entries are counted apart from active errors, so a machine whose only entries
         // are code 22 shows "No errors" while the list still holds them.
-        var activeIssues = windows.DeviceIssues.Count(device => device.ErrorCode != 22);
-        var disabledDevices = windows.DeviceIssues.Count(device => device.ErrorCode == 22);
+        var activeIssues = windows.DeviceIssues.Count(device => device.ErrorCode != AnalysisThresholds.DisabledDeviceCode);
+        var disabledDevices = windows.DeviceIssues.Count(device => device.ErrorCode == AnalysisThresholds.DisabledDeviceCode);
         DeviceCountText.Text = activeIssues == 0 ? "No errors" : activeIssues.ToString("N0");
         DeviceDetailText.Text = disabledDevices == 0
             ? "No intentionally disabled devices reported."
@@ -69,7 +70,7 @@ public sealed partial class WindowsHealthPage : Microsoft.UI.Xaml.Controls.Page
         DeviceList.ItemsSource = windows.DeviceIssues
             .Select(device => new DeviceRow(
                 device.Name,
-                device.ErrorCode == 22 ? "Disabled" : device.Status,
+                device.ErrorCode == AnalysisThresholds.DisabledDeviceCode ? "Disabled" : device.Status,
                 $"Code {device.ErrorCode}"))
             .ToArray();
         NoDevicesText.Visibility = windows.DeviceIssues.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
